@@ -11,6 +11,19 @@ namespace Jemergency
 {
     public class Helper
     {
+        /// <summary>
+        /// Walks up the visual tree from obj to the first ancestor of type T; null if there is none.
+        /// </summary>
+        public static T? GetParentObj<T>(DependencyObject obj) where T : DependencyObject
+        {
+            DependencyObject? parent = VisualTreeHelper.GetParent(obj);
+            while (parent != null && parent is not T)
+            {
+                parent = VisualTreeHelper.GetParent(parent);
+            }
+            return parent as T;
+        }
+
         public static void RefreshSettings()
         {
             foreach (Window window in Application.Current.Windows)
