@@ -76,7 +76,6 @@ namespace Jemergency
                 catch (Exception ex)
                 {
                     Console.WriteLine("Error fetching version: " + ex.Message);
-                    throw;
                 }
                 return "1.0.0.0";
             }

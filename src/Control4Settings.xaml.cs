@@ -36,9 +36,8 @@ namespace Jemergency
                 }
             }
 
-            // Doubles are matched by exact equality, so a stored opacity must equal a table entry
-            // exactly to be selected.
-            var transparency = GlobalInfo.GetConfig(json, sliderTransparency.Name, GlobalInfo.mainWindow.Opacity);
+            // Read as a float, the table's type, so a stored opacity equals its table entry exactly.
+            var transparency = GlobalInfo.GetConfig(json, sliderTransparency.Name, (float)GlobalInfo.mainWindow.Opacity);
             for (int i = 0; i < GlobalInfo.transparencyValues.Length; i++)
             {
                 if (transparency == GlobalInfo.transparencyValues[i])

@@ -243,9 +243,7 @@ namespace Jemergency
                                     control4Notification.labelPhone.Content = "Phone: " + GlobalInfo.GetConfig(helpJson, "phone", "");
                                     control4Notification.labelEmailBody.Text = GlobalInfo.GetConfig(helpJson, "email", "");
                                     // Locks all navigation, including close, while a help request
-                                    // is shown; ClearNotification re-enables only the close
-                                    // button, and the other tabs are re-enabled by the
-                                    // ClearNotification call that follows.
+                                    // is shown; ClearNotification re-enables it.
                                     borderNotification.IsEnabled = false;
                                     borderUser.IsEnabled = false;
                                     borderSettings.IsEnabled = false;
@@ -328,6 +326,9 @@ namespace Jemergency
             Border_MouseUp(borderNotification, null);
             Helper.SirenStop();
             dispatcherTimer.Stop();
+            borderNotification.IsEnabled = true;
+            borderUser.IsEnabled = true;
+            borderSettings.IsEnabled = true;
             borderMinimize.IsEnabled = true;
             imageLogo.Source = new BitmapImage(new Uri("Resources/icon.png", UriKind.Relative));
         }
