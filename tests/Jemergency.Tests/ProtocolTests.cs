@@ -7,9 +7,9 @@ namespace Jemergency.Tests
 {
     public class ProtocolTests
     {
-        private static byte[] Packet(string cmd, ushort sequence = 0)
+        private static byte[] Packet(string cmd)
         {
-            return new Protocol(sequence) { payload = new JsonObject { { "cmd", cmd } } }.ToBytes()!;
+            return new Protocol(0) { payload = new JsonObject { { "cmd", cmd } } }.ToBytes()!;
         }
 
         [Fact]
