@@ -502,8 +502,9 @@ namespace JemergencyLib
 				try
 				{
 					int length = tcpClient.GetStream().Read(buf);
-					if (length < 0)
+					if (length <= 0)
 					{
+						tcpClient.Close();
 						throw new Exception("Client socket closed broken");
 					}
 					else if (length > 0)
