@@ -507,7 +507,7 @@ namespace JemergencyLib
 						tcpClient.Close();
 						throw new Exception("Client socket closed broken");
 					}
-					else if (length > 0)
+					else
 					{
 						// combine previous store bytes
 						byte[] t = new byte[length + (bytes != null ? bytes.Length : 0)];
