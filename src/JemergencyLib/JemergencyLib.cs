@@ -185,7 +185,7 @@ namespace JemergencyLib
 					// application runs in server mode
 					else
 					{
-						UdpClient client = new UdpClient();
+						using UdpClient client = new UdpClient();
 						if (to == null)
 						{
 							client.EnableBroadcast = true;
@@ -380,6 +380,7 @@ namespace JemergencyLib
 						{
 							tcpClients.Remove(tcpS);
 							Logger.Log($"Client disconnected: {tcpS.client.Client.RemoteEndPoint}, Left: {tcpClients.Count}");
+							tcpS.client.Close();
 						}
 						else if (tcpS.client.Available > 0)
 						{
@@ -389,6 +390,7 @@ namespace JemergencyLib
 								// tcp client disconnected , remove it from list
 								tcpClients.Remove(tcpS);
 								Logger.Log($"Client disconnected: {tcpS.client.Client.RemoteEndPoint}, Left: {tcpClients.Count}");
+								tcpS.client.Close();
 							}
 							else
 							{
@@ -406,7 +408,7 @@ namespace JemergencyLib
 
 								Protocol? tcpPacket = Protocol.Parse(ref received);
 								tcpS.bytes = received;
-								if (tcpPacket != null && tcpPacket.payload != null)
+								while (tcpPacket != null && tcpPacket.payload != null)
 								{
 									Logger.Log($"TCP receive client packet: {tcpPacket.payload.ToJsonString()}");
 
@@ -420,6 +422,8 @@ namespace JemergencyLib
 										Send(new IPEndPoint(IPAddress.Parse(to), PORT), tcpPacket.payload);
 									}
 
+									tcpPacket = Protocol.Parse(ref received);
+									tcpS.bytes = received;
 								}
 							}
 						}
@@ -456,6 +460,7 @@ namespace JemergencyLib
 										{
 											tcpClients.Remove(tcpC);
 											Logger.Log($"Client disconnected: {tcpC.client.Client.RemoteEndPoint}, Left: {tcpClients.Count}");
+											tcpC.client.Close();
 										}
 										else
 										{
@@ -482,6 +487,7 @@ namespace JemergencyLib
 			}
 
 			tcpServer.Stop();
+			tcpClients.ForEach(s => s.client.Close());
 			tcpClients.Clear();
 			udpServer.Close();
 		}
@@ -568,9 +574,9 @@ namespace JemergencyLib
 				{
 					if (threadListening == null)
 					{
+						receiveFlag = true;
 						threadListening = new Thread(() =>
 						{
-							receiveFlag = true;
 							while (receiveFlag)
 							{
 								Logger.Log("Try UDP server mode...");
@@ -605,6 +611,8 @@ namespace JemergencyLib
 								}
 							}
 
+							tcpClient?.Close();
+							tcpClient = null;
 							threadListening = null;
 						});
 						threadListening.IsBackground = true; // for exit when close main window
