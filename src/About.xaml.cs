@@ -15,7 +15,7 @@ namespace Jemergency
     /// </summary>
     public partial class About : Window
     {
-        private static readonly string baseURL = "http://updates.example";
+        private static readonly string baseURL = "https://updates.example";
 
         private readonly VersionChecker versionChecker;
         private Version version;

@@ -57,7 +57,7 @@ namespace Jemergency
 
         public static void SirenPlay()
         {
-            if (_playbackTask == null || _playbackTask.IsCompleted)
+            if (_playbackTask == null || _playbackTask.IsCompleted || _cancellationTokenSource == null)
             {
                 _cancellationTokenSource = new CancellationTokenSource();
                 var token = _cancellationTokenSource.Token;

@@ -46,7 +46,7 @@ namespace Jemergency
 
         private void buttonContinue_MouseEnter(object sender, MouseEventArgs e)
         {
-            buttonContinue.Background = new SolidColorBrush(Colors.Transparent);
+            buttonContinue.Background = new SolidColorBrush(Color.FromArgb(16, 255, 255, 255));
         }
 
         private void buttonContinue_MouseLeave(object sender, MouseEventArgs e)
